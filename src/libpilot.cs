@@ -20,6 +20,22 @@ class Teil
     public List<PgParam> Params = new List<PgParam>();
 }
 
+/// <summary>
+/// A parameter of a part with its rules; each rule holds conditions (driver, exact value, low and
+/// high bound) and the values that it gives.
+/// </summary>
+class PgParam
+{
+    public string Name;
+    public List<Regel> Regeln = new List<Regel>();
+}
+
+class Regel
+{
+    public List<string[]> Bed = new List<string[]>();
+    public List<string> Erg = new List<string>();
+}
+
 class Tabelle
 {
     public List<string> Kopf;

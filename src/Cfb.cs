@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+using System.IO;
+using OpenMcdf;
+
+/// <summary>
+/// The compound file of an .AD_PRT part, through OpenMcdf.
+/// </summary>
+static class Cfb
+{
+    /// <summary>
+    /// The streams of the root storage. mini carries the original file for Schreiben.
+    /// </summary>
+    public static List<Stream_> Lesen(byte[] daten, out byte[] mini)
+    {
+        mini = (byte[])daten.Clone();
+        List<Stream_> erg = new List<Stream_>();
+        using (RootStorage root = RootStorage.Open(new MemoryStream(daten, false)))
+            foreach (EntryInfo e in root.EnumerateEntries())
+            {
+                if (e.Type != EntryType.Stream) continue;
+                using (CfbStream s = root.OpenStream(e.Name))
+                using (MemoryStream ms = new MemoryStream())
+                {
+                    s.CopyTo(ms);
+                    erg.Add(new Stream_ { Name = e.Name, Daten = ms.ToArray() });
+                }
+            }
+        return erg;
+    }
+
+    /// <summary>
+    /// The original file with the given streams' contents replaced; every other entry is kept.
+    /// </summary>
+    public static byte[] Schreiben(List<Stream_> streams, byte[] mini)
+    {
+        MemoryStream ms = new MemoryStream();
+        ms.Write(mini, 0, mini.Length);
+        using (RootStorage root = RootStorage.Open(ms, StorageModeFlags.LeaveOpen))
+            foreach (Stream_ st in streams)
+                using (CfbStream s = root.OpenStream(st.Name))
+                {
+                    s.SetLength(0);
+                    s.Write(st.Daten, 0, st.Daten.Length);
+                }
+        return ms.ToArray();
+    }
+}
