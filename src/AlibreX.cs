@@ -15,17 +15,27 @@ static class AX
 
     public static object Verbinden()
     {
-        Type t = Type.GetTypeFromProgID("AlibreX.AutomationHook");
+        Type t;
+        object o = null;
+        // Where there is no COM (Mono), the hook comes from an AlibreX.dll beside the program.
+        try { t = Type.GetTypeFromProgID("AlibreX.AutomationHook"); }
+        catch (NotImplementedException)
+        {
+            string dll = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlibreX.dll");
+            if (!System.IO.File.Exists(dll)) return null;
+            t = Assembly.LoadFrom(dll).GetType("AlibreX.AutomationHook");
+            o = Activator.CreateInstance(t);
+        }
         if (t == null) return null;
         // The interface list is built once, on the first successful ProgID lookup, and is reused
         // for every later member lookup.
         if (ifaces == null)
             ifaces = t.Assembly.GetTypes().Where(x => x.IsInterface && x.Namespace == "AlibreX").ToArray();
-        object o;
         // This attaches only to an instance that is already running. If none is registered, the
         // result is null rather than a new instance.
-        try { o = Marshal.GetActiveObject("AlibreX.AutomationHook"); }
-        catch { return null; }
+        if (o == null)
+            try { o = Marshal.GetActiveObject("AlibreX.AutomationHook"); }
+            catch { return null; }
         return Get(o, "Root");
     }
 
@@ -103,9 +113,9 @@ class AlibreSitzung : IDisposable
         AX.Call(prm, "OpenParameterTransaction");
         try
         {
-            // Column 0 holds the row key used as the error label, so values start at column 1.
-            // Cells beyond the row length are ignored.
-            for (int sp = 1; sp < kopf.Count && sp < zeile.Count; sp++)
+            // Values start at column 0, the primary parameter; a thread name there doesn't parse and
+            // is skipped. Cells beyond the row length are ignored.
+            for (int sp = 0; sp < kopf.Count && sp < zeile.Count; sp++)
             {
                 string nm = kopf[sp];
                 if (Step.GewSp.Contains(nm) || nm.StartsWith("M_") || !typen.ContainsKey(nm)) continue;
