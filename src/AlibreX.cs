@@ -24,10 +24,10 @@ static class AX
             string dll = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlibreX.dll");
             if (!System.IO.File.Exists(dll)) return null;
             t = Assembly.LoadFrom(dll).GetType("AlibreX.AutomationHook");
-            o = Activator.CreateInstance(t);
+            if (t != null) o = Activator.CreateInstance(t);
         }
         if (t == null) return null;
-        // The interface list is built once, on the first successful ProgID lookup, and is reused
+        // The interface list is built once, on the first successful lookup, and is reused
         // for every later member lookup.
         if (ifaces == null)
             ifaces = t.Assembly.GetTypes().Where(x => x.IsInterface && x.Namespace == "AlibreX").ToArray();
