@@ -12,7 +12,7 @@ static class Cfb
     /// </summary>
     public static List<Stream_> Lesen(byte[] daten, out byte[] mini)
     {
-        mini = (byte[])daten.Clone();
+        mini = daten;
         List<Stream_> erg = new List<Stream_>();
         using (RootStorage root = RootStorage.Open(new MemoryStream(daten, false)))
             foreach (EntryInfo e in root.EnumerateEntries())

@@ -132,7 +132,7 @@ static class Xlsx
             {
                 string spalte = new string((c.A("r") ?? "").TakeWhile(char.IsLetter).ToArray());
                 string typ = c.A("t");
-                string wert = typ == "inlineStr" ? (c.Kind("is") == null ? "" : c.Kind("is").Text) : c.Txt("v") ?? "";
+                string wert = (typ == "inlineStr" ? c.Txt("is") : c.Txt("v")) ?? "";
                 if (typ == "s") wert = geteilt[int.Parse(wert, H.IC)];
                 z[spalte] = wert;
             }

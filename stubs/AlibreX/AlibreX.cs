@@ -167,14 +167,14 @@ namespace AlibreX
         // use other equations' results settle over repeated passes.
         public void CloseParameterTransaction()
         {
-            var namen = Liste.Select(p => p.Name).OrderByDescending(n => n.Length).ToList();
+            var namen = Liste.OrderByDescending(p => p.Name.Length).ToList();
             for (int runde = 0; runde < Liste.Count; runde++)
                 foreach (Parameter p in Liste.Where(x => x.Gleichung != ""))
                 {
                     string ausdruck = p.Gleichung;
-                    foreach (string n in namen)
-                        ausdruck = Regex.Replace(ausdruck, @"\b" + Regex.Escape(n) + @"\b",
-                            "(" + Liste.First(x => x.Name == n).Value.ToString("R", CultureInfo.InvariantCulture) + ")");
+                    foreach (Parameter n in namen)
+                        ausdruck = Regex.Replace(ausdruck, @"\b" + Regex.Escape(n.Name) + @"\b",
+                            "(" + n.Value.ToString("R", CultureInfo.InvariantCulture) + ")");
                     using (DataTable t = new DataTable())
                         p.Value = Convert.ToDouble(t.Compute(ausdruck, ""), CultureInfo.InvariantCulture);
                 }
