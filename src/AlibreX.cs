@@ -17,20 +17,22 @@ static class AX
     {
         Type t;
         object o = null;
+        string dll = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlibreX.dll");
         // Where there is no COM (Mono), the hook comes from an AlibreX.dll beside the program.
         try { t = Type.GetTypeFromProgID("AlibreX.AutomationHook"); }
         catch (NotImplementedException)
         {
-            string dll = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlibreX.dll");
             if (!System.IO.File.Exists(dll)) return null;
             t = Assembly.LoadFrom(dll).GetType("AlibreX.AutomationHook");
             if (t != null) o = Activator.CreateInstance(t);
         }
         if (t == null) return null;
         // The interface list is built once, on the first successful lookup, and is reused
-        // for every later member lookup.
+        // for every later member lookup. The ProgID gives the generic COM wrapper, whose assembly
+        // is the core library; the interfaces then come from the interop assembly AlibreX.dll.
         if (ifaces == null)
-            ifaces = t.Assembly.GetTypes().Where(x => x.IsInterface && x.Namespace == "AlibreX").ToArray();
+            ifaces = (t.Assembly == typeof(object).Assembly ? Assembly.LoadFrom(dll) : t.Assembly)
+                .GetTypes().Where(x => x.IsInterface && x.Namespace == "AlibreX").ToArray();
         // This attaches only to an instance that is already running. If none is registered, the
         // result is null rather than a new instance.
         if (o == null)
