@@ -159,7 +159,12 @@ class AlibreSitzung : IDisposable
         }
         Dictionary<string, double> o = new Dictionary<string, double>();
         foreach (string nm in namen)
-            o[nm] = Convert.ToDouble(AX.Get(AX.Call(prm, "Item", nm), "Value")) * 10;   // cm -> mm
+        {
+            double v = Convert.ToDouble(AX.Get(AX.Call(prm, "Item", nm), "Value"));
+            if (typen[nm] == "AD_DISTANCE") v *= 10;              // cm -> mm
+            else if (typen[nm] == "AD_ANGLE") v = v * 180 / Math.PI;
+            o[nm] = v;
+        }
         return o;
     }
 
