@@ -104,6 +104,7 @@ static class Umwandler
             // only its own notes.
             int hmark = hinweise.Count;
             string stat = "st_ok";
+            string eingang = null;
             foreach (string[] wp in new[] { new[] { T.Tr("art_teil"), t.Name }, new[] { T.Tr("art_gruppe"), t.Gruppe }, new[] { T.Tr("art_untergruppe"), t.Untergruppe } })
             {
                 string h = H.NamePruefen(wp[1], wp[0], t.Name ?? "");
@@ -128,7 +129,7 @@ static class Umwandler
                 {
                     // The input copy is named by index, so part 7 becomes q0007.AD_PRT and parts
                     // with equal names cannot clash.
-                    string eingang = Path.Combine(tmp, string.Format("q{0:0000}.AD_PRT", i));
+                    eingang = Path.Combine(tmp, string.Format("q{0:0000}.AD_PRT", i));
                     File.WriteAllBytes(eingang, blob);
                     string datei = Path.Combine(ord, name + ".AD_PRT");
                     // The old target is removed because SaveAs writes to this path.
@@ -195,6 +196,8 @@ static class Umwandler
             catch (Exception ex)
             {
                 hinweise.Add(T.Tr("uebersprungen", t.Name, ex.Message));
+                // The input copy is deleted here too when the session or a step has thrown.
+                if (eingang != null) try { File.Delete(eingang); } catch { }
                 // No progress record is written, so this part is retried on the next run.
                 bericht.Add(new List<object> { t.Name, t.Norm, t.Gruppe, t.Untergruppe, 0L, "", T.Tr("st_error"), 1L });
             }
