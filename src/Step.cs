@@ -257,35 +257,35 @@ static class Step
         int gew = tab.Kopf.IndexOf("Thread_Series");
         if (gew < 0) gew = tab.Kopf.Count;
         var neu = new List<string[]>();             // [name, spalte]
-        foreach (string strings in zuordnung.Keys.Concat(offen).OrderBy(x => x, StringComparer.Ordinal))
+        foreach (string name in zuordnung.Keys.Concat(offen).OrderBy(x => x, StringComparer.Ordinal))
         {
-            string spalte = "M_" + Bibliothek.Spaltenname(strings);
+            string spalte = "M_" + Bibliothek.Spaltenname(name);
             tab.Kopf.Insert(gew, spalte);
             for (int r = 0; r < tab.Daten.Count; r++)
             {
                 object wert;
-                if (zuordnung.ContainsKey(strings))
+                if (zuordnung.ContainsKey(name))
                 {
                     Dictionary<string, string> pw;
                     string sv = null;
                     // The row's first cell is used as the thread name. If no primary set or value
                     // is found, sv stays null.
                     if (primNachName.TryGetValue(H.Str(tab.Daten[r][0]), out pw))
-                        pw.TryGetValue(zuordnung[strings], out sv);
+                        pw.TryGetValue(zuordnung[name], out sv);
                     wert = H.Zahl(sv);
                 }
-                else wert = varianten[strings][r];
+                else wert = varianten[name][r];
                 tab.Daten[r].Insert(gew, wert);
             }
             gew++;
-            neu.Add(new[] { strings, spalte });
+            neu.Add(new[] { name, spalte });
         }
         int nr = MaxNr(d) + 1;
         var neu2 = new List<string>();
         foreach (var p in neu)
         {
-            string strings = p[0], spalte = p[1];
-            var reG = new Regex(@"\b" + Regex.Escape(strings) + @"\b", RegexOptions.IgnoreCase);
+            string name = p[0], spalte = p[1];
+            var reG = new Regex(@"\b" + Regex.Escape(name) + @"\b", RegexOptions.IgnoreCase);
             var zu = new List<int>();
             // Every parameter whose field 6 mentions the name gets the name replaced by the column
             // name in fields 1 and 6.
@@ -303,7 +303,7 @@ static class Step
             }
             // Dividing by 10 undoes the scaling in GemesseneMasse, so 3.5 is written back as 0.35.
             neu2.Add("#" + nr + "=DOUBLEPARAMETER('" + spalte + @"','',$,'',0,0,'',$,.F.,.F.,.F.,"
-                     + Real(gm[strings].Wert.Value / 10) + ",0);");
+                     + Real(gm[name].Wert.Value / 10) + ",0);");
             // den neuen Parameter in die PARAMETERTABLE-Liste aufnehmen
             var reLst = new Regex(@"(#\d+=PARAMETERTABLE\(\()");
             int nr0 = nr;
