@@ -174,7 +174,7 @@ internal class Fenster : Form
             { MessageBox.Show(this, T.Tr("ui_ziel_fehler", tZiel.Text, ex.Message), Text); return; }
 
         // The paths are copied here so the worker never reads the text boxes.
-        string adlib = tBib.Text, ziel2 = tZiel.Text;
+        string adlib = tBib.Text;
         abbruch = false;
         // Inputs, the language box and the folder button stay locked until the worker's final UI
         // callback re-enables them.
@@ -182,7 +182,7 @@ internal class Fenster : Form
         bAbbr.Enabled = true;
         log.Clear();
         fort.Value = 0;
-        arbeit = new Thread(delegate () { Lauf(adlib, ziel2); });
+        arbeit = new Thread(delegate () { Lauf(adlib, ziel); });
         // This must run before Start, because the apartment state cannot be changed once the
         // thread is running.
         arbeit.SetApartmentState(ApartmentState.STA);

@@ -293,8 +293,7 @@ static class Step
                 if (reG.IsMatch(Felder(m.Groups[2].Value)[6])) zu.Add(int.Parse(m.Groups[1].Value));
             foreach (int z in zu)
             {
-                int zLokal = z;
-                d = ErsetzeEintrag(d, zLokal, f =>
+                d = ErsetzeEintrag(d, z, f =>
                 {
                     f[1] = reG.Replace(f[1], spalte);
                     f[6] = reG.Replace(f[6], spalte);
@@ -306,10 +305,9 @@ static class Step
                      + Real(gm[name].Wert.Value / 10) + ",0);");
             // den neuen Parameter in die PARAMETERTABLE-Liste aufnehmen
             var reLst = new Regex(@"(#\d+=PARAMETERTABLE\(\()");
-            int nr0 = nr;
             // The count of 1 means only the first PARAMETERTABLE gets the new reference, at the
             // front of its list.
-            d = reLst.Replace(d, m => m.Groups[1].Value + "#" + nr0 + ",", 1);
+            d = reLst.Replace(d, m => m.Groups[1].Value + "#" + nr + ",", 1);
             nr++;
         }
         if (neu2.Count > 0)
