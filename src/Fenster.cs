@@ -82,8 +82,8 @@ internal class Fenster : Form
                 lSprache, cbSprache, lBib, tBib, bBib, lZiel, tZiel, bZiel, lHinweis, bStart, bAbbr, bOrdner,
                 fort, log, lAutor });
 
-            tZiel.Text = Directory.Exists(@"C:\ProgramData\Alibre Design\System Files\Toolbox")
-                ? @"C:\ProgramData\Alibre Design\System Files\Toolbox" : "";
+            tZiel.Text = Directory.Exists(Umwandler.ToolboxStandard)
+                ? Umwandler.ToolboxStandard : "";
             bAbbr.Enabled = false; bOrdner.Enabled = false;
 
             bBib.Click += delegate { BibWaehlen(); };

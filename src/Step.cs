@@ -415,7 +415,7 @@ static class Step
             int mm;
             tab.Filter.TryGetValue(k, out mm);
             snr.Add("#" + nr + "=SPREADSHEETCOLUMNDATA(" + i + "," + Text(k) + "," + Text(k)
-                    + "," + Text(ptext) + "," + restr + "," + mm.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",0);");
+                    + "," + Text(ptext) + "," + restr + "," + mm.ToString(H.IC) + ",0);");
             spaltenNr.Add(nr);
             nr++;
         }
