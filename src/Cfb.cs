@@ -8,11 +8,11 @@ using OpenMcdf;
 static class Cfb
 {
     /// <summary>
-    /// The streams of the root storage. mini carries the original file for Schreiben.
+    /// The streams of the root storage. original is the file itself, which Schreiben starts from.
     /// </summary>
-    public static List<Stream_> Lesen(byte[] daten, out byte[] mini)
+    public static List<Stream_> Lesen(byte[] daten, out byte[] original)
     {
-        mini = daten;
+        original = daten;
         List<Stream_> erg = new List<Stream_>();
         using (RootStorage root = RootStorage.Open(new MemoryStream(daten, false)))
             foreach (EntryInfo e in root.EnumerateEntries())
@@ -31,10 +31,10 @@ static class Cfb
     /// <summary>
     /// The original file with the given streams' contents replaced; every other entry is kept.
     /// </summary>
-    public static byte[] Schreiben(List<Stream_> streams, byte[] mini)
+    public static byte[] Schreiben(List<Stream_> streams, byte[] original)
     {
         MemoryStream ms = new MemoryStream();
-        ms.Write(mini, 0, mini.Length);
+        ms.Write(original, 0, original.Length);
         using (RootStorage root = RootStorage.Open(ms, StorageModeFlags.LeaveOpen))
             foreach (Stream_ st in streams)
                 using (CfbStream s = root.OpenStream(st.Name))

@@ -194,13 +194,13 @@ static class Step
 
         // standardmaessige Gewindegroessen als Tabellenwert
         Dictionary<string, string> passend = null;
-        Match gm2 = Regex.Match(d, @"=TAPPEDTHREAD\('([^']*)'");
-        if (gm2.Success && teil != null)
+        Match gewinde = Regex.Match(d, @"=TAPPEDTHREAD\('([^']*)'");
+        if (gewinde.Success && teil != null)
             foreach (var gg in teil.PrimWerte)
             {
                 string n;
                 gg.TryGetValue("threadName", out n);
-                if (n == gm2.Groups[1].Value) { passend = gg; break; }
+                if (n == gewinde.Groups[1].Value) { passend = gg; break; }
             }
         var zuordnung = new Dictionary<string, string>();
         var offen = new List<string>();
@@ -281,7 +281,7 @@ static class Step
             neu.Add(new[] { name, spalte });
         }
         int nr = MaxNr(d) + 1;
-        var neu2 = new List<string>();
+        var neueParameter = new List<string>();
         foreach (var p in neu)
         {
             string name = p[0], spalte = p[1];
@@ -301,7 +301,7 @@ static class Step
                 });
             }
             // Dividing by 10 undoes the scaling in GemesseneMasse, so 3.5 is written back as 0.35.
-            neu2.Add("#" + nr + "=DOUBLEPARAMETER('" + spalte + @"','',$,'',0,0,'',$,.F.,.F.,.F.,"
+            neueParameter.Add("#" + nr + "=DOUBLEPARAMETER('" + spalte + @"','',$,'',0,0,'',$,.F.,.F.,.F.,"
                      + Real(gm[name].Wert.Value / 10) + ",0);");
             // den neuen Parameter in die PARAMETERTABLE-Liste aufnehmen
             var reLst = new Regex(@"(#\d+=PARAMETERTABLE\(\()");
@@ -310,10 +310,10 @@ static class Step
             d = reLst.Replace(d, m => m.Groups[1].Value + "#" + nr + ",", 1);
             nr++;
         }
-        if (neu2.Count > 0)
+        if (neueParameter.Count > 0)
         {
             int last = d.LastIndexOf("ENDSEC;", StringComparison.Ordinal);
-            d = d.Substring(0, last) + string.Join("\r\n", neu2) + "\r\n" + d.Substring(last);
+            d = d.Substring(0, last) + string.Join("\r\n", neueParameter) + "\r\n" + d.Substring(last);
         }
         return d;
     }
@@ -381,8 +381,8 @@ static class Step
     // liefert die neue Datei.
     public static byte[] Verknuepfen(byte[] daten, Tabelle tab, string xlsxName, List<string> hinweise, string teilname, Teil teil, MessFn messen)
     {
-        byte[] mini;
-        List<Stream_> streams = Cfb.Lesen(daten, out mini);
+        byte[] original;
+        List<Stream_> streams = Cfb.Lesen(daten, out original);
         Stream_ step = streams.Find(s => s.Name == "STEP_DATA");
         if (step == null) throw new Exception(T.Tr("step_fehlt"));
         string d = H.Latin1.GetString(step.Daten);
@@ -465,7 +465,7 @@ static class Step
             d = GewindeAnTabelle(d, (string)tab.Daten[0][gew], hinweise, teilname);
 
         step.Daten = H.Latin1.GetBytes(d);
-        return Cfb.Schreiben(streams, mini);
+        return Cfb.Schreiben(streams, original);
     }
 
     public static bool HatAnker(byte[] daten)

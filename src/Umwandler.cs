@@ -172,13 +172,13 @@ static class Umwandler
                 if (stat == "st_ok") gemacht.Add(Path.Combine(ord, name + ".AD_PRT"));
                 try
                 {
-                    var titel = new Dictionary<string, object> {
+                    var eintrag = new Dictionary<string, object> {
                         { "name", t.Name }, { "status", stat }, { "bericht", bericht[bericht.Count - 1] },
                         { "hinweise", hinweise.Skip(hmark).Cast<object>().ToList() },
                         { "dateien", gemacht } };
                     // One ASCII line is appended per part, so an interruption loses at most the
                     // current part.
-                    File.AppendAllText(fortsch, Json.Schreiben(titel) + "\r\n", Encoding.ASCII);
+                    File.AppendAllText(fortsch, Json.Schreiben(eintrag) + "\r\n", Encoding.ASCII);
                 }
                 catch (Exception ex) { meldung("    " + T.Tr("datei_fortschritt") + ": " + ex.Message); }
 

@@ -24,8 +24,8 @@ static class Hilfen
 
     public static string Step(string datei)
     {
-        byte[] mini;
-        return H.Latin1.GetString(Cfb.Lesen(File.ReadAllBytes(datei), out mini).Single(s => s.Name == "STEP_DATA").Daten);
+        byte[] original;
+        return H.Latin1.GetString(Cfb.Lesen(File.ReadAllBytes(datei), out original).Single(s => s.Name == "STEP_DATA").Daten);
     }
 
     // The rows of an .xlsx written by Xlsx.Schreiben, each cell as its text.
